@@ -1,0 +1,21 @@
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EVLAREL.Updater
+{
+    public static class Program
+    {
+        // args: --kind UpdateLauncher --path "%runtime.path%\%runtime.exe%"
+        
+        static async Task Main(string[] args)
+        {
+            var services = new ServiceCollection();
+            services.AddCommonServices();
+
+            var updater = services
+                .BuildServiceProvider()
+                .GetRequiredService<LauncherUpdater>();
+
+            await updater.UpdateAsync(args);
+        }
+    }
+}

@@ -1,0 +1,63 @@
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using EVLAREL.ZenneVel.Services.Initializer.Interfaces;
+
+namespace EVLAREL.ZenneVel.Services.Initializer.Implementations;
+
+/// <summary>
+/// Default implementation of <see cref="IInitializationService"/>.
+/// Manages concurrent initialization tasks with cancellation support.
+/// </summary>
+public class InitializationService : IInitializationService
+{
+    private readonly System.Collections.Generic.List<System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>> _taskFactories = new();
+    private readonly System.Threading.CancellationTokenSource _cts = new();
+    private readonly System.Threading.SemaphoreSlim _lock = new(1, 1);
+
+    /// <inheritdoc />
+    public void AddInitTask(System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> taskFactory)
+    {
+        _taskFactories.Add(taskFactory);
+    }
+
+    /// <inheritdoc />
+    public async System.Threading.Tasks.Task WaitForInitializationAsync()
+    {
+        // Serializes waits so two concurrent callers never start the same factories twice.
+        await _lock.WaitAsync();
+
+        try
+        {
+            if (_taskFactories.Count > 0)
+            {
+                // WhenAll enumerates the lazy Select once, so every factory is invoked once and
+                // all start before any is awaited, sharing one token.
+                await System.Threading.Tasks.Task.WhenAll(_taskFactories.Select(t => t(_cts.Token)));
+                // Reached only after every task completes, so the next wait runs just the
+                // factories added since.
+                _taskFactories.Clear();
+            }
+        }
+        finally
+        {
+            _lock.Release();
+        }
+    }
+
+    /// <inheritdoc />
+    public void CancelPendingTasks()
+    {
+        // The source is never reset, so factories started later receive an already-cancelled
+        // token.
+        _cts.Cancel();
+    }
+
+    /// <inheritdoc />
+    public void Dispose()
+    {
+        _cts.Dispose();
+        _lock.Dispose();
+    }
+}

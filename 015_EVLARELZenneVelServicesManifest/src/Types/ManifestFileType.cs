@@ -1,0 +1,9 @@
+namespace EVLAREL.ZenneVel.Services.Manifest.Types;
+
+public enum ManifestFileType
+{
+	Game,
+	Launcher,
+	Plugin,
+	Driver
+}
