@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 
 using EVLAREL.ZenneVel.Common;
+using EVLAREL.ZenneVel.Services.Downloader.Data;
 using EVLAREL.ZenneVel.Services.Downloader.Interfaces;
 using EVLAREL.Updater.Core.Interfaces;
 using EVLAREL.Updater.Core.Types;
@@ -62,16 +63,18 @@ namespace EVLAREL.Updater
             
             try
             {
-                if (updateKind.HasFlag(UpdateKind.UpdateFiles))
+                if (updateKind.HasFlag(UpdateKind.Payload))
                 {
                     _logger.LogInformation("Обновление файлов к загрузке");
                     await _updateHandler.UpdateLauncherVerify();
                 }
 
-                if (updateKind.HasFlag(UpdateKind.UpdateLauncher))
+                if (updateKind.HasFlag(UpdateKind.Launcher))
                 {
                     _logger.LogInformation("Загрузка новой версии лаунчера.");
-                    await _downloaderService.DownloadFile(LAUNCHER_NAME, currentLauncherName,tempPath);
+                    await _downloaderService.DownloadFiles(
+                        [new DownloadData { ServerPath = LAUNCHER_NAME, FileSource = LAUNCHER_NAME, DestinationPath = newLauncherPath }],
+                        (_, _) => { }, CancellationToken.None);
                     _logger.LogInformation($"Новая версия загружена: {tempPath}");
                     
                     // Загрузили новый запускатор, закрываем текущий Advance Launcher

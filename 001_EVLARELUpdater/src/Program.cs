@@ -4,7 +4,7 @@ namespace EVLAREL.Updater
 {
     public static class Program
     {
-        // args: --kind UpdateLauncher --path "%runtime.path%\%runtime.exe%"
+        // args: --kind Launcher --path "%runtime.path%\%runtime.exe%"
         
         static async Task Main(string[] args)
         {

@@ -1,5 +1,4 @@
 using EVLAREL.ZenneVel.Services.LauncherState.Interfaces;
-using EVLAREL.ZenneVel.Services.LauncherState.Resources;
 using EVLAREL.ZenneVel.Services.Manifest.Interfaces;
 
 namespace EVLAREL.ZenneVel.Services.LauncherState.Implementations;

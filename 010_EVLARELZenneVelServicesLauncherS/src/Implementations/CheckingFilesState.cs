@@ -1,5 +1,4 @@
 using EVLAREL.ZenneVel.Services.GameDeployment.Interfaces;
-using EVLAREL.ZenneVel.Services.LauncherState.Data;
 using EVLAREL.ZenneVel.Services.LauncherState.Interfaces;
 using EVLAREL.ZenneVel.Services.VerifyCache.Interfaces;
 using Microsoft.Extensions.Logging;

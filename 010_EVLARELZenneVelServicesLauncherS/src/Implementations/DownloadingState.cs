@@ -60,7 +60,7 @@ public class DownloadingState : ILauncherState
         // Files are still left, so the outcome depends on whether the game is present at all; the
         // update flag stays set.
         bool gameExists = await _gameCheckerService.IsGameExist(false);
-        return gameExists ? StepOutcome.SettingsIssue : StepOutcome.GameMissing;
+        return gameExists ? StepOutcome.PartiallyUpdated : StepOutcome.GameMissing;
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ public class DownloadingState : ILauncherState
         // Only files that are both requested and reported as downloaded get checked. The path
         // match ignores case, so "Bin/A.dll" matches "bin/a.dll".
         List<VerifyFile> downloadedFiles = [.. requested.Where(f => downloaded.Contains(f.Path, StringComparer.OrdinalIgnoreCase))];
-        List<VerifyFile> mismatched = await _gameCheckerService.GetMismatchedFiles(downloadedFiles);
+        List<VerifyFile> mismatched = await _gameCheckerService.GetMismatchedFiles(downloadedFiles, System.Threading.CancellationToken.None);
 
         foreach (VerifyFile mismatch in mismatched)
         {
@@ -121,19 +121,19 @@ public class DownloadingState : ILauncherState
                 // The token can be null if this runs before Execute creates it.
                 CancellationToken?.Token.ThrowIfCancellationRequested();
 
-                string local = file.FileType switch
+                string local = (ManifestFileType)file.FileType switch
                 {
-                    ManifestFileType.GTA => _userSettingsService.UserSettings.GamePath,
-                    ManifestFileType.Drivers => application.GetDriversFolderPath(),
-                    ManifestFileType.Plugins => application.GetPluginsFolderPath(),
+                    ManifestFileType.Game => _userSettingsService.UserSettings.GamePath,
+                    ManifestFileType.Driver => application.GetDriversFolderPath(),
+                    ManifestFileType.Plugin => application.GetPluginsFolderPath(),
                     _ => application.GetBinFolderPath()
                 };
 
-                string root = file.FileType switch
+                string root = (ManifestFileType)file.FileType switch
                 {
-                    ManifestFileType.GTA => "GTA",
-                    ManifestFileType.Drivers => "Drivers",
-                    ManifestFileType.Plugins => "Plugins",
+                    ManifestFileType.Game => "GTA",
+                    ManifestFileType.Driver => "Drivers",
+                    ManifestFileType.Plugin => "Plugins",
                     _ => string.Empty
                 };
 
@@ -222,11 +222,11 @@ public class DownloadingState : ILauncherState
                 continue;
             }
 
-            string root = file.FileType switch
+            string root = (ManifestFileType)file.FileType switch
             {
-                ManifestFileType.GTA => _userSettingsService.UserSettings.GamePath,
-                ManifestFileType.Drivers => paths.GetDriversFolderPath(),
-                ManifestFileType.Plugins => paths.GetPluginsFolderPath(),
+                ManifestFileType.Game => _userSettingsService.UserSettings.GamePath,
+                ManifestFileType.Driver => paths.GetDriversFolderPath(),
+                ManifestFileType.Plugin => paths.GetPluginsFolderPath(),
                 _ => paths.GetBinFolderPath()
             };
 

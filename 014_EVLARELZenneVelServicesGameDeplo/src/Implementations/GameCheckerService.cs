@@ -52,7 +52,7 @@ public class GameCheckerService : IGameCheckerService
     }
 
     /// <summary>
-    /// Only Game files resolve against the user's game folder. Any type not listed here, OpenAL
+    /// Only Game files resolve against the user's game folder. Any type not listed here, Launcher
     /// included, resolves under the bin folder.
     /// </summary>
     private string GetFullPath(string path, ManifestFileType type)
@@ -376,7 +376,7 @@ public class GameCheckerService : IGameCheckerService
         {
             ManifestFileType.Driver => _applicationPaths.GetDriversFolderPath(),
             ManifestFileType.Plugin => _applicationPaths.GetPluginsFolderPath(),
-            ManifestFileType.OpenAL => _applicationPaths.GetBinFolderPath(),
+            ManifestFileType.Launcher => _applicationPaths.GetBinFolderPath(),
             _ => throw new ArgumentException("Неизвестный тип файла.")
         };
         
@@ -406,18 +406,18 @@ public class GameCheckerService : IGameCheckerService
         if (serverManifest is null)
             throw new ArgumentNullException(nameof(serverManifest), "Не удалось получить серверный манифест.");
         
-        var openAl = GetTypedMissingFiles(serverManifest, ManifestFileType.OpenAL);
+        var launcherFiles = GetTypedMissingFiles(serverManifest, ManifestFileType.Launcher);
         var drivers = GetTypedMissingFiles(serverManifest, ManifestFileType.Driver);
         var plugins = GetTypedMissingFiles(serverManifest, ManifestFileType.Plugin);
         
-        verifyFiles.AddRange(openAl.Concat(drivers).Concat(plugins));
+        verifyFiles.AddRange(launcherFiles.Concat(drivers).Concat(plugins));
         
         // Обязательно, чтобы manifest.xml не отправлялся на сервер
         if (!File.Exists(_applicationPaths.GetManifestFilePath()))
         {
             verifyFiles.Add(new VerifyFile
             {
-                FileType = (int)ManifestFileType.OpenAL,
+                FileType = (int)ManifestFileType.Launcher,
                 Path = Path.GetFileName(_applicationPaths.GetManifestFilePath())
             });
         }
@@ -426,7 +426,7 @@ public class GameCheckerService : IGameCheckerService
         if (await IsGameExist())
             return verifyFiles;
     
-        var archiveFile = await IsFileExist(_applicationPaths.GetArchiveFilePath(), ManifestFileType.OpenAL);
+        var archiveFile = await IsFileExist(_applicationPaths.GetArchiveFilePath(), ManifestFileType.Launcher);
         if (archiveFile != null)
         {
             // Only the file name is kept, matching how the manifest name is reported above.

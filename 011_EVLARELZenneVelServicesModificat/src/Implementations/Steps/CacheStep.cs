@@ -2,6 +2,7 @@ using EVLAREL.ZenneVel.Services.Modification.Data;
 using EVLAREL.ZenneVel.Services.Modification.Interfaces;
 using EVLAREL.ZenneVel.Services.Modification.Models;
 using Microsoft.Extensions.Logging;
+using ModOperationContext = EVLAREL.ZenneVel.Services.Modification.Data.ModOperationContext;
 
 namespace EVLAREL.ZenneVel.Services.Modification.Implementations.Steps;
 

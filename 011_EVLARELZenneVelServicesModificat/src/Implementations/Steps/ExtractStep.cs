@@ -35,7 +35,7 @@ internal sealed class ExtractStep : IModificationStep
 		_tempDirectory = tempDirectory;
 		if (!Directory.Exists(_tempDirectory)) Directory.CreateDirectory(_tempDirectory);
 		
-		await _extractorService.ExtractArchiveAsync(source, _tempDirectory, Progress, extractAll: false, token);
+		await _extractorService.ExtractArchiveAsync(source, _tempDirectory, Progress, needVerify: false, token);
 		
 		context.Files = _files;
 		File.Delete(source);
