@@ -87,6 +87,9 @@ namespace EVLAREL.Updater
                     {
                         try
                         {
+                            // Новый файл получает права прежнего, иначе вне Windows его нельзя запустить
+                            if (!OperatingSystem.IsWindows())
+                                File.SetUnixFileMode(newLauncherPath, File.GetUnixFileMode(launcherPath));
                             File.Move(newLauncherPath, launcherPath, true);
                             _logger.LogInformation("Замена файла лаунчера успешно завершена.");
                             return;

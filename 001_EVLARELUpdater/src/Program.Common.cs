@@ -17,6 +17,7 @@ namespace EVLAREL.Updater
     {
         public static void AddCommonServices(this IServiceCollection services)
         {
+            services.AddSingleton(new HttpClient());
             services.AddTransient<IDownloaderService, DownloaderService>();
             services.AddTransient<IManifestService, ManifestService>();
             services.AddTransient<IUpdateHandler, UpdateHandler>();

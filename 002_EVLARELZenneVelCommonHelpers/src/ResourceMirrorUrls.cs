@@ -6,7 +6,7 @@ namespace EVLAREL.ZenneVel.Common
 {
     /// <summary>
     /// Mirrors of the launcher's file server, in the order they are tried. The environment
-    /// variable EVLAREL_MIRROR (a base URL) replaces the list.
+    /// variable EVLAREL_MIRROR (a base URL, or several separated by ';') replaces the list.
     /// </summary>
     public static class ResourceMirrorUrls
     {
@@ -22,7 +22,9 @@ namespace EVLAREL.ZenneVel.Common
         private static IEnumerable<string> GetMirrors()
         {
             string? mirror = Environment.GetEnvironmentVariable(MIRROR_VARIABLE);
-            return string.IsNullOrWhiteSpace(mirror) ? Mirrors : [mirror];
+            return string.IsNullOrWhiteSpace(mirror)
+                ? Mirrors
+                : mirror.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         }
 
         public static IEnumerable<string> GetManifestUrls() => GetLauncherDataFileUrls(MANIFEST_FILE);

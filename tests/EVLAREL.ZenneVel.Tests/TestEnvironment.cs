@@ -22,6 +22,11 @@ public abstract class TestEnvironment : IDisposable
 	{
 		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
 		Environment.SetEnvironmentVariable("EVLAREL_MIRROR", null);
+		ForgetServerManifest();
+	}
+
+	protected static void ForgetServerManifest()
+	{
 		typeof(ManifestService).GetField("_serverManifest", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 	}
 

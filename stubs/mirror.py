@@ -1,0 +1,118 @@
+#!/usr/bin/env python3
+"""Stand-in for the launcher's file server (the mirrors named by ResourceMirrorUrls).
+
+Not the real server: it lays out a small set of launcher data files under --root, computes
+evlarel_manifest.json from them (sizes, XXH64 by `xxhsum -H64`, type by folder), makes the
+zip archives, and serves the folder on 127.0.0.1 with python's http.server.
+Point the launcher and the updater at it with EVLAREL_MIRROR=http://127.0.0.1:<port>.
+"""
+import argparse
+import functools
+import http.server
+import json
+import os
+import shutil
+import subprocess
+import zipfile
+
+# The files the launcher asks for by name stay out of the manifest's file list.
+BY_NAME = {"evlarel_manifest.json", "update.json", "evlarel_game.zip", "Advance Launcher.exe",
+           "Plugins/cef_assets.zip"}
+TYPES = {"GTA": 0, "Plugins": 2, "Drivers": 3}  # anything else is a bin file (type 1)
+
+GAME_FILES = {
+    "gta_sa.exe": "game executable\n",
+    "samp.dll": "multiplayer library\n",
+    "AdvanceCore.asi": "core plugin\n",
+    "vorbis.dll": "audio codec\n",
+    "data/handling.cfg": "handling data\n",
+}
+PLUGIN_FILES = {
+    "cef.dll": "cef plugin\n",
+    "voice.dll": "voice chat plugin\n",
+    "d3d9.dll": "dxvk library\n",
+    "cef/assets/index.html": "<html>hud</html>\n",
+    "cef/assets/css/hud.css": "body { margin: 0 }\n",
+}
+DRIVER_FILES = {
+    "dxwebsetup.exe": "directx installer\n",
+    "vcredist_x86-x64_2005-2017.exe": "visual c++ installer\n",
+}
+BIN_FILES = {"bass.dll": "sound library\n"}
+
+
+def write(path, content):
+    os.makedirs(os.path.dirname(path), exist_ok=True)
+    with open(path, "w", encoding="utf-8") as f:
+        f.write(content)
+
+
+def zip_folder(folder, archive):
+    with zipfile.ZipFile(archive, "w", zipfile.ZIP_DEFLATED) as z:
+        for base, _, files in os.walk(folder):
+            for name in sorted(files):
+                full = os.path.join(base, name)
+                z.write(full, os.path.relpath(full, folder))
+
+
+def xxh64(path):
+    return subprocess.run(["xxhsum", "-H64", path], check=True, capture_output=True,
+                          text=True).stdout.split()[0]
+
+
+def payload_files(launcher):
+    files = []
+    for base, _, names in os.walk(launcher):
+        for name in sorted(names):
+            full = os.path.join(base, name)
+            rel = os.path.relpath(full, launcher).replace(os.sep, "/")
+            if rel in BY_NAME:
+                continue
+            top, _, rest = rel.partition("/")
+            kind = TYPES.get(top, 1) if rest else 1
+            files.append({"Path": rest if kind != 1 else rel, "Size": os.path.getsize(full),
+                          "Hash": xxh64(full), "Type": kind})
+    return files
+
+
+def build_launcher(root, launcher_version, payload_version):
+    launcher = os.path.join(root, "launcher")
+    for folder, files in (("GTA", GAME_FILES), ("Plugins", PLUGIN_FILES),
+                          ("Drivers", DRIVER_FILES), ("", BIN_FILES)):
+        for path, content in files.items():
+            write(os.path.join(launcher, folder, path), content)
+
+    zip_folder(os.path.join(launcher, "GTA"), os.path.join(launcher, "evlarel_game.zip"))
+    zip_folder(os.path.join(launcher, "Plugins", "cef", "assets"),
+               os.path.join(launcher, "Plugins", "cef_assets.zip"))
+    write(os.path.join(launcher, "Advance Launcher.exe"),
+          f"#!/bin/sh\necho \"Advance Launcher {launcher_version} started\"\n")
+    write(os.path.join(launcher, "update.json"), json.dumps({
+        "DefaultMessage": "Доступна новая версия лаунчера.",
+        "Messages": [{"TargetVersion": launcher_version,
+                      "Text": f"Версия {launcher_version}: обновлённый лаунчер."}],
+    }, ensure_ascii=False))
+    manifest = {"LauncherVersion": launcher_version, "PayloadVersion": payload_version,
+                "PayloadFiles": payload_files(launcher)}
+    write(os.path.join(launcher, "evlarel_manifest.json"), json.dumps(manifest, indent=1))
+
+
+def main():
+    parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
+    parser.add_argument("--port", type=int, default=8080)
+    parser.add_argument("--root", default="/tmp/evlarel-mirror")
+    parser.add_argument("--launcher-version", default="1.0.0")
+    parser.add_argument("--payload-version", default="1")
+    args = parser.parse_args()
+
+    shutil.rmtree(args.root, ignore_errors=True)
+    build_launcher(args.root, args.launcher_version, args.payload_version)
+
+    handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=args.root)
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), handler)
+    print(f"mirror: serving {args.root} on http://127.0.0.1:{args.port}", flush=True)
+    server.serve_forever()
+
+
+if __name__ == "__main__":
+    main()
