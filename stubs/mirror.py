@@ -1,10 +1,12 @@
 #!/usr/bin/env python3
-"""Stand-in for the launcher's file server (the mirrors named by ResourceMirrorUrls).
+"""Stand-in for the launcher's file server (the mirrors named by ResourceMirrorUrls) and the news API.
 
-Not the real server: it lays out a small set of launcher data files under --root, computes
+Not the real servers: it lays out a small set of launcher data files under --root, computes
 evlarel_manifest.json from them (sizes, XXH64 by `xxhsum -H64`, type by folder), makes the
-zip archives, and serves the folder on 127.0.0.1 with python's http.server.
-Point the launcher and the updater at it with EVLAREL_MIRROR=http://127.0.0.1:<port>.
+zip archives, writes the news feed (news/api/) with its images, and serves the folder on
+127.0.0.1 with python's http.server.
+Point the programs at it with EVLAREL_MIRROR=http://127.0.0.1:<port> and
+EVLAREL_NEWS_API=http://127.0.0.1:<port>/news/api/.
 """
 import argparse
 import functools
@@ -13,7 +15,9 @@ import json
 import os
 import shutil
 import subprocess
+import struct
 import zipfile
+import zlib
 
 # The files the launcher asks for by name stay out of the manifest's file list.
 BY_NAME = {"evlarel_manifest.json", "update.json", "evlarel_game.zip", "Advance Launcher.exe",
@@ -97,6 +101,28 @@ def build_launcher(root, launcher_version, payload_version):
     write(os.path.join(launcher, "evlarel_manifest.json"), json.dumps(manifest, indent=1))
 
 
+def png(path, rgb, width=320, height=180):
+    """A plain one-colour PNG."""
+    def chunk(kind, data):
+        return struct.pack(">I", len(data)) + kind + data + struct.pack(">I", zlib.crc32(kind + data))
+    rows = b"".join(b"\0" + bytes(rgb) * width for _ in range(height))
+    os.makedirs(os.path.dirname(path), exist_ok=True)
+    with open(path, "wb") as f:
+        f.write(b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", width, height, 8, 2, 0, 0, 0))
+                + chunk(b"IDAT", zlib.compress(rows)) + chunk(b"IEND", b""))
+
+
+def build_news(root, base_url):
+    items = [("Открытие нового сезона", (200, 60, 60), "new-season"),
+             ("Обновление лаунчера", (60, 120, 200), "launcher-update")]
+    news = []
+    for i, (title, rgb, slug) in enumerate(items, 1):
+        png(os.path.join(root, "news", "images", f"{i}.png"), rgb)
+        news.append({"Title": title, "ImageSrc": f"{base_url}/news/images/{i}.png", "Slug": slug})
+    write(os.path.join(root, "news", "api", "index.html"),
+          json.dumps({"Count": len(news), "News": news}, ensure_ascii=False))
+
+
 def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--port", type=int, default=8080)
@@ -107,6 +133,7 @@ def main():
 
     shutil.rmtree(args.root, ignore_errors=True)
     build_launcher(args.root, args.launcher_version, args.payload_version)
+    build_news(args.root, f"http://127.0.0.1:{args.port}")
 
     handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=args.root)
     server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), handler)

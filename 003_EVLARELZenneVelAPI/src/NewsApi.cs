@@ -29,7 +29,8 @@ public sealed class NewsApi
 		using CancellationTokenSource cts = new(TimeSpan.FromSeconds(10));
 		// ResponseHeadersRead returns once headers arrive, so the ten-second token also has to
 		// cover reading the body below; the client timeout alone would not bound the stream read.
-		using var response = await HttpClient.GetAsync(API_URL, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+		// EVLAREL_NEWS_API, when set, replaces the news host.
+		using var response = await HttpClient.GetAsync(Environment.GetEnvironmentVariable("EVLAREL_NEWS_API") ?? API_URL, HttpCompletionOption.ResponseHeadersRead, cts.Token);
 		response.EnsureSuccessStatusCode();
 
 		await using var data = await response.Content.ReadAsStreamAsync(cts.Token);

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace EVLAREL.ZenneVel.Tests;
 
 /// <summary>
-/// A fresh application root (XDG_DATA_HOME) and no mirror for each test; the server manifest
+/// A fresh application root (XDG_DATA_HOME) and no mirror or news API for each test; the server manifest
 /// that ManifestService keeps for a minute is dropped.
 /// </summary>
 public abstract class TestEnvironment : IDisposable
@@ -22,6 +22,7 @@ public abstract class TestEnvironment : IDisposable
 	{
 		Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
 		Environment.SetEnvironmentVariable("EVLAREL_MIRROR", null);
+		Environment.SetEnvironmentVariable("EVLAREL_NEWS_API", null);
 		ForgetServerManifest();
 	}
 
