@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -43,7 +44,8 @@ public abstract class TestEnvironment : IDisposable
 
 	/// <summary>
 	/// Writes the launcher data files under server/launcher/ (GTA/, Plugins/ and Drivers/ by
-	/// type, the rest in bin) and the manifest computed from them; returns the server folder.
+	/// type, the rest in bin), the game and CEF archives and the manifest computed from the files;
+	/// returns the server folder.
 	/// </summary>
 	protected string BuildMirror(IDictionary<string, string> files, string launcherVersion = "1.0.0", string payloadVersion = "1")
 	{
@@ -56,6 +58,16 @@ public abstract class TestEnvironment : IDisposable
 			int type = parts[0] switch { "GTA" => 0, "Plugins" => 2, "Drivers" => 3, _ => 1 };
 			var (size, hash) = FileHashCalculator.ComputeXxHashAndSizeAsync(full).GetAwaiter().GetResult();
 			payload.Add(new { Path = type == 1 ? path : parts[1], Size = size, Hash = hash, Type = type });
+		}
+
+		// the archives the launcher asks for by name, made from the folders they hold
+		string launcher = Path.Combine(server, "launcher");
+		foreach (var (folder, archive) in new[] { ("GTA", "evlarel_game.zip"), ("Plugins/cef/assets", "Plugins/cef_assets.zip") })
+		{
+			if (!Directory.Exists(Path.Combine(launcher, folder)))
+				continue;
+			File.Delete(Path.Combine(launcher, archive));
+			ZipFile.CreateFromDirectory(Path.Combine(launcher, folder), Path.Combine(launcher, archive));
 		}
 
 		WriteFile("server/launcher/evlarel_manifest.json", JsonSerializer.Serialize(new

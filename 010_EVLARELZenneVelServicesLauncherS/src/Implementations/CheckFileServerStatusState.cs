@@ -34,11 +34,11 @@ public class CheckFileServerStatusState(IManifestService manifestService) : ILau
     public async Task<StepOutcome> Execute(Action<string, double>? progress,
         CancellationToken cancellationToken)
     {
-        // A null manifest is the only failure signal here; any manifest, even an empty one, counts
-        // as the server being reachable. Exceptions from the manifest service are not caught, so
-        // they propagate to the caller.
+        // A null manifest is the only sign of no connection here; any manifest, even an empty one,
+        // counts as the server being reachable. Exceptions from the manifest service are not
+        // caught, so they propagate to the caller.
         var manifest = await manifestService.GetServerManifestAsync(cancellationToken);
-        return manifest == null ? StepOutcome.Failed : StepOutcome.Completed;
+        return manifest == null ? StepOutcome.NoConnection : StepOutcome.Completed;
 
     }
 

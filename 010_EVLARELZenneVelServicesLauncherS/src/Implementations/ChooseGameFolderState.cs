@@ -11,7 +11,7 @@ namespace EVLAREL.ZenneVel.Services.LauncherState.Implementations;
 public class ChooseGameFolderState(IUserSettingsService userSettingsService, IVerifyCacheService verifyCacheService) : ILauncherState
 {
     /// <inheritdoc/>
-    public string? StateMessage { get; set; }
+    public string? StateMessage { get; set; } = "Выберите папку для установки игры";
 
     /// <inheritdoc/>
     public string? AdditionalMessage { get; set; }
@@ -22,7 +22,7 @@ public class ChooseGameFolderState(IUserSettingsService userSettingsService, IVe
     /// <summary>
     /// Действие (кнопка в UI)
     /// </summary>
-    public string? ActionText { get; set; }
+    public string? ActionText { get; set; } = "Выбрать папку";
 
     /// <summary>
     /// Состояние ожидает действия от пользователя

@@ -34,6 +34,22 @@ public class DownloadingState : ILauncherState
 
     private TaskCompletionSource _completionSource = default!;
 
+    public DownloadingState(
+        ILogger<DownloadingState> logger,
+        IVerifyCacheService verifyCacheService,
+        IDownloaderService downloaderService,
+        ICefAssetsService cefAssetsService,
+        IGameCheckerService gameCheckerService,
+        IUserSettingsService userSettingsService)
+    {
+        _logger = logger;
+        _verifyCacheService = verifyCacheService;
+        _downloaderService = downloaderService;
+        _cefAssetsService = cefAssetsService;
+        _gameCheckerService = gameCheckerService;
+        _userSettingsService = userSettingsService;
+    }
+
     /// <summary>
     /// Проверяет перезапись файлов и выполняет переход на следующее состояние.
     /// </summary>

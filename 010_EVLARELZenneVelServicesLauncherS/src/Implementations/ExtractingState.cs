@@ -24,6 +24,16 @@ public class ExtractingState : ILauncherState
 
     private TaskCompletionSource _completionSource = default!;
 
+    public ExtractingState(
+        ILogger<ExtractingState> logger,
+        IGameExtractorService gameExtractorService,
+        IUserSettingsService userSettingsService)
+    {
+        _logger = logger;
+        _gameExtractorService = gameExtractorService;
+        _userSettingsService = userSettingsService;
+    }
+
     public async Task<StepOutcome> Execute(Action<string, double> progress, CancellationToken cancellationToken)
     {
         _completionSource = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -11,6 +11,11 @@ namespace EVLAREL.ZenneVel.Services.LauncherState.Implementations;
 /// </summary>
 public class MonitoringGameState : ILauncherState
 {
+	public MonitoringGameState(ILogger<MonitoringGameState> logger)
+	{
+		this._logger = logger;
+	}
+
 	public string StateMessage { get; set; } = null!;
 	public string? AdditionalMessage { get; set; } = null!;
 	public double Progress { get; set; }

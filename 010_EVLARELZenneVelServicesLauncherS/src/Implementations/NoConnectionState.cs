@@ -10,6 +10,11 @@ namespace EVLAREL.ZenneVel.Services.LauncherState.Implementations;
 /// </summary>
 public class NoConnectionState : ILauncherState
 {
+	public NoConnectionState(IGameCheckerService gameChecker)
+	{
+		this._gameChecker = gameChecker;
+	}
+
 	public string? ActionText { get; }
 	public bool IsAwaitingUserAction => false;
 	public CancellationTokenSource CancellationToken { get; set; } = null!;

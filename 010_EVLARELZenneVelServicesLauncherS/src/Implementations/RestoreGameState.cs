@@ -13,6 +13,19 @@ namespace EVLAREL.ZenneVel.Services.LauncherState.Implementations;
 /// </summary>
 public class RestoreGameState : ILauncherState
 {
+	public RestoreGameState(
+		IGameCheckerService checker,
+		IInstalledModsStore modIndex,
+		IUserSettingsService settings,
+		ILogger<RestoreGameState> logger
+	)
+	{
+		this._checker = checker;
+		this._modIndex = modIndex;
+		this._settings = settings;
+		this._logger = logger;
+	}
+
 	public string StateMessage { get; set; } = null!;
 	public string? AdditionalMessage { get; set; } = null!;
 	public double Progress { get; set; } = 0;
