@@ -3,8 +3,9 @@
 
 Not the real servers: it lays out a small set of launcher data files under --root, computes
 evlarel_manifest.json from them (sizes, XXH64 by `xxhsum -H64`, type by folder), makes the
-zip archives, writes the news feed (news/api/) with its images, and serves the folder on
-127.0.0.1 with python's http.server.
+zip archives, writes the news feed (news/api/) with its images and the mods (mods/: index.json
+and two mods, one depending on the other), and serves the folder on 127.0.0.1 with python's
+http.server.
 Point the programs at it with EVLAREL_MIRROR=http://127.0.0.1:<port> and
 EVLAREL_NEWS_API=http://127.0.0.1:<port>/news/api/.
 """
@@ -123,6 +124,34 @@ def build_news(root, base_url):
           json.dumps({"Count": len(news), "News": news}, ensure_ascii=False))
 
 
+# Mods: files by path in the game folder. base-pack replaces a game file that the manifest lists.
+MODS = [
+    {"Id": "base-pack", "Title": "Базовый набор", "Version": "1.0", "DependsOn": [],
+     "files": {"data/handling.cfg": "handling data (base-pack)\n",
+               "modloader/base-pack/base.txt": "base pack\n"}},
+    {"Id": "hud-pack", "Title": "Новый HUD", "Version": "1.1", "DependsOn": ["base-pack"],
+     "files": {"modloader/hud-pack/hud.txt": "hud pack\n"}, "preview": (90, 160, 90)},
+]
+
+
+def build_mods(root):
+    index = []
+    for mod in MODS:
+        folder = os.path.join(root, "mods", mod["Id"])
+        archive = os.path.join(folder, mod["Id"] + ".zip")
+        os.makedirs(folder, exist_ok=True)
+        with zipfile.ZipFile(archive, "w", zipfile.ZIP_DEFLATED) as z:
+            for path, content in mod["files"].items():
+                z.writestr(path, content)
+        if "preview" in mod:
+            png(os.path.join(folder, "preview.jpg"), mod["preview"])  # PNG bytes under the name asked for
+        index.append({"Id": mod["Id"], "Title": mod["Title"], "Version": mod["Version"],
+                      "DependsOn": mod["DependsOn"],
+                      "Archive": {"File": os.path.basename(archive), "Size": os.path.getsize(archive),
+                                  "Hash": xxh64(archive)}})
+    write(os.path.join(root, "mods", "index.json"), json.dumps(index, ensure_ascii=False, indent=1))
+
+
 def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--port", type=int, default=8080)
@@ -134,6 +163,7 @@ def main():
     shutil.rmtree(args.root, ignore_errors=True)
     build_launcher(args.root, args.launcher_version, args.payload_version)
     build_news(args.root, f"http://127.0.0.1:{args.port}")
+    build_mods(args.root)
 
     handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=args.root)
     server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), handler)

@@ -50,6 +50,7 @@ namespace EVLAREL.ZenneVel.Launcher
             services.AddTransient<INewsService, NewsService>();
             services.AddSingleton<IInitializationService, InitializationService>();
             services.AddSingleton<IInstalledModsStore, InstalledModsStore>();
+            services.AddTransient<IModificationService, ModificationService>();
 
             // Каждый шаг получает новый экземпляр состояния
             services.AddTransient<CheckingGameRunningState>();

@@ -169,7 +169,7 @@ public class MainWindowTests : LauncherEnvironment
 		var window = new MainWindow { DataContext = viewModel };
 		window.Show();
 
-		_ = viewModel.StartAsync();
+		Task start = viewModel.StartAsync();
 		for (int i = 0; i < 100 && viewModel.ActionText == null; i++)
 		{
 			await Task.Delay(50);
@@ -180,5 +180,9 @@ public class MainWindowTests : LauncherEnvironment
 		var button = window.FindControl<Button>("ActionButton")!;
 		Assert.Equal("Выбрать папку", button.Content);
 		Assert.True(button.IsEnabled);
+
+		// the start ends with its close pipe, which the updater tests take after it
+		Services.GetRequiredService<IInitializationService>().CancelPendingTasks();
+		await start;
 	}
 }
