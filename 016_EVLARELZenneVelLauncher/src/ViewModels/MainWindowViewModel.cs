@@ -199,7 +199,7 @@ namespace EVLAREL.ZenneVel.Launcher.ViewModels
                     Servers.Add(new ServerItemModel(entry.Name, 0, Color.Parse(entry.Color), entry.Address, entry.Port));
                 }
 
-                // Выбранный сервер хранится в настройках
+                // Выбор сервера из настроек применяется заново, когда список заполнен
                 OnPropertyChanged(nameof(Settings));
                 return Servers.ToList();
             });
