@@ -8,6 +8,8 @@ using EVLAREL.ZenneVel.Launcher.ViewModels;
 using EVLAREL.ZenneVel.Services.Initializer.Interfaces;
 using EVLAREL.ZenneVel.Services.LauncherState.Implementations;
 using EVLAREL.ZenneVel.Services.LauncherState.Interfaces;
+using EVLAREL.ZenneVel.Services.Modification.Interfaces;
+using EVLAREL.ZenneVel.Services.Modification.Models;
 using EVLAREL.ZenneVel.Services.UserSettings.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -127,6 +129,33 @@ public class LauncherFlowTests : LauncherEnvironment
 		await Flow.ActAsync();
 		Assert.Equal("Не удалось установить драйверы", Flow.Current!.StateMessage);
 		Assert.True(File.Exists(Path.Combine(GamePath, "data", "handling.cfg")));
+	}
+
+	[Fact]
+	public async Task RestoreDeletesUntrackedFilesKeepsModFilesAndFetchesADamagedGameFile()
+	{
+		using var mirror = new LocalServer(BuildMirror(GameFiles));
+		UseGameFolder();
+		await Flow.RunAsync<CheckingGameRunningState>();
+		await Flow.ActAsync();
+
+		File.WriteAllText(Path.Combine(GamePath, "samp.dll"), "damaged");
+		WriteFile("game/cheat.asi", "cheat");
+		WriteFile("game/extra/deep/junk.txt", "junk");
+		WriteFile("game/modloader/hud/hud.txt", "hud-pack");
+		await Services.GetRequiredService<IInstalledModsStore>().AddOrUpdateAsync(new InstalledModEntry
+		{
+			Manifest = new ModificationManifest { Id = "hud-pack", Archive = new ModificationArchive { File = "hud-pack.zip" } },
+			Files = ["modloader/hud/hud.txt"],
+		}, CancellationToken.None);
+
+		await Flow.RunAsync<RestoreGameState>();
+
+		Assert.IsType<ReadyToPlayState>(Flow.Current);
+		Assert.Equal("samp", File.ReadAllText(Path.Combine(GamePath, "samp.dll")));
+		Assert.False(File.Exists(Path.Combine(GamePath, "cheat.asi")));
+		Assert.False(Directory.Exists(Path.Combine(GamePath, "extra")));
+		Assert.True(File.Exists(Path.Combine(GamePath, "modloader/hud/hud.txt")));
 	}
 
 	[Fact]

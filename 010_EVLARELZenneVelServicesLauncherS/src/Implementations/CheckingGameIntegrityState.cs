@@ -73,8 +73,9 @@ public class CheckingGameIntegrityState(
                 throw new OperationCanceledException();
             }
             
-            // A false result is reported as GameMissing, not Failed.
-            return result ? StepOutcome.Completed : StepOutcome.GameMissing;
+            // A false result means the broken files were queued in the verify cache, so their
+            // download follows.
+            return result ? StepOutcome.Completed : StepOutcome.UpdateRequired;
         }
 
         catch (OperationCanceledException)
