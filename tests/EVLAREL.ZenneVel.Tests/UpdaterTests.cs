@@ -21,6 +21,21 @@ public class UpdaterTests : TestEnvironment
 	private UpdateHandler CreateHandler() => new(new HttpClient(), new VerifyCacheService(Log<VerifyCacheService>()),
 		new ManifestService(new HttpClient(), Log<ManifestService>()), Log<UpdateHandler>());
 
+	/// <summary>
+	/// Runs the updater program's job as it is started, and returns what it sent on the launcher's pipe.
+	/// </summary>
+	private static async Task<string?> RunUpdaterAsync(string launcher, string kind)
+	{
+		await using var pipe = new NamedPipeServerStream("Advance Launcher Pipe", PipeDirection.In);
+		Task<string?> command = pipe.WaitForConnectionAsync().ContinueWith(_ => new StreamReader(pipe).ReadLine());
+
+		var services = new ServiceCollection();
+		services.AddCommonServices();
+		await services.BuildServiceProvider().GetRequiredService<LauncherUpdater>()
+			.UpdateAsync(["--path", launcher, "--kind", kind]);
+		return await command;
+	}
+
 	[Fact]
 	public async Task PayloadJobWritesTheManifestDifferenceIntoTheVerifyCacheAndClosesTheLauncher()
 	{
@@ -32,19 +47,25 @@ public class UpdaterTests : TestEnvironment
 		string launcher = WriteFile("app/launcher.sh", "#!/bin/sh\nexit 0\n");
 		File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-		await using var pipe = new NamedPipeServerStream("Advance Launcher Pipe", PipeDirection.In);
-		Task<string?> command = pipe.WaitForConnectionAsync().ContinueWith(_ => new StreamReader(pipe).ReadLine());
-
-		var services = new ServiceCollection();
-		services.AddCommonServices();
-		await services.BuildServiceProvider().GetRequiredService<LauncherUpdater>()
-			.UpdateAsync(["--path", launcher, "--kind", "Payload"]);
-
-		Assert.Equal("CLOSE", await command);
+		Assert.Equal("CLOSE", await RunUpdaterAsync(launcher, "Payload"));
 		var cache = (await new VerifyCacheService(Log<VerifyCacheService>()).GetAsync())!;
 		Assert.Equal("7", cache.PayloadVersion);
 		Assert.Equal(["bass.dll", "changed.txt", "evlarel_manifest.json", "gta_sa.exe"], cache.Files.Select(f => f.Path).Order());
 		Assert.Equal("old.dll", Assert.Single(cache.ToDelete).Path);
+	}
+
+	[Fact]
+	public async Task LauncherJobReplacesTheFileAtPathKeepingItsModeAndClosesTheLauncher()
+	{
+		WriteFile("server/launcher/Advance Launcher.exe", "#!/bin/sh\necho new\n");
+		using var mirror = new LocalServer(Path.Combine(Root, "server"));
+		string launcher = WriteFile("app/launcher.sh", "#!/bin/sh\nexit 0\n");
+		var mode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead;
+		File.SetUnixFileMode(launcher, mode);
+
+		Assert.Equal("CLOSE", await RunUpdaterAsync(launcher, "Launcher"));
+		Assert.Equal("#!/bin/sh\necho new\n", File.ReadAllText(launcher));
+		Assert.Equal(mode, File.GetUnixFileMode(launcher));
 	}
 
 	[Fact]
