@@ -35,7 +35,7 @@ namespace EVLAREL.ZenneVel.Common.Helpers
                 // Открыть диалог выбора папки
                 var options = new FolderPickerOpenOptions
                 {
-                    Title = "Выберите папку для размещения игры",
+                    Title = title,
                     AllowMultiple = false
                 };
 
@@ -91,9 +91,9 @@ namespace EVLAREL.ZenneVel.Common.Helpers
 
                 } catch
                 {
-                    // Builds the path from the URI string with its leading slashes removed instead
-                    // of LocalPath, and creates the directory unconditionally.
-                    selectedFolderPath = Path.Combine(selectedFolder.Path.ToString().TrimStart('/'), "Advance Games");
+                    // Builds the path from the local path of the selected folder, and creates the
+                    // directory unconditionally.
+                    selectedFolderPath = Path.Combine(selectedFolder.Path.LocalPath, "Advance Games");
                     Directory.CreateDirectory(selectedFolderPath);
                     return selectedFolderPath;
                 }

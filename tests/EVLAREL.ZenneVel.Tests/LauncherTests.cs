@@ -1,8 +1,10 @@
+using System.IO.Compression;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using EVLAREL.ZenneVel.Common;
 using EVLAREL.ZenneVel.Launcher;
 using EVLAREL.ZenneVel.Launcher.ViewModels;
 using EVLAREL.ZenneVel.Services.Initializer.Interfaces;
@@ -156,6 +158,20 @@ public class LauncherFlowTests : LauncherEnvironment
 		Assert.False(File.Exists(Path.Combine(GamePath, "cheat.asi")));
 		Assert.False(Directory.Exists(Path.Combine(GamePath, "extra")));
 		Assert.True(File.Exists(Path.Combine(GamePath, "modloader/hud/hud.txt")));
+	}
+
+	[Fact]
+	public async Task ExtractionMakesTheGameFolderWhenItIsNotThereYet()
+	{
+		WriteFile("archive/gta_sa.exe", "game");
+		ZipFile.CreateFromDirectory(Path.Combine(Root, "archive"), new ApplicationPaths().GetArchiveFilePath());
+		UseGameFolder();
+		Directory.Delete(GamePath);
+
+		await Flow.RunAsync<ExtractingState>();
+
+		Assert.Equal("Не удалось установить драйверы", Flow.Current!.StateMessage);
+		Assert.Equal("game", File.ReadAllText(Path.Combine(GamePath, "gta_sa.exe")));
 	}
 
 	[Fact]

@@ -74,6 +74,26 @@ public class ModificationServiceTests : LauncherEnvironment
 	}
 
 	[Fact]
+	public async Task UninstallDeletesNoFileOutsideTheGameFolderAndNeedsNoCacheFolder()
+	{
+		UseGameFolder();
+		string outside = WriteFile("outside.txt", "keep");
+		WriteFile("game/gta_sa.exe", "game");
+		WriteFile("game/modloader/old/old.txt", "old-pack");
+		await Store.AddOrUpdateAsync(new InstalledModEntry
+		{
+			Manifest = new ModificationManifest { Id = "old-pack", Archive = new ModificationArchive { File = "old-pack.zip" } },
+			Files = ["../outside.txt", "modloader/old/old.txt"],
+		}, CancellationToken.None);
+
+		await Mods.UninstallAsync("old-pack", CancellationToken.None);
+
+		Assert.Equal("keep", File.ReadAllText(outside));
+		Assert.False(Directory.Exists(Path.Combine(GamePath, "modloader")));
+		Assert.Empty(await Store.GetAllAsync(CancellationToken.None));
+	}
+
+	[Fact]
 	public async Task ACorruptArchiveIsRolledBackAndNothingIsStored()
 	{
 		using var server = ServeMods(corruptBase: true);

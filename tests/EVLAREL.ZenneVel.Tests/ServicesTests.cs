@@ -196,4 +196,20 @@ public class InitializationServiceTests
 		await service.WaitForInitializationAsync();
 		Assert.True(seen.IsCancellationRequested);
 	}
+
+	[Fact]
+	public async Task ATaskAddedDuringAWaitRunsAtTheNextWait()
+	{
+		using var service = new InitializationService();
+		var addedRan = false;
+		service.AddInitTask(async _ =>
+		{
+			await Task.Yield();
+			service.AddInitTask(_ => { addedRan = true; return Task.CompletedTask; });
+		});
+
+		await service.WaitForInitializationAsync();
+		await service.WaitForInitializationAsync();
+		Assert.True(addedRan);
+	}
 }

@@ -69,6 +69,26 @@ public class UpdaterTests : TestEnvironment
 	}
 
 	[Fact]
+	public async Task RunUpdaterHandsTheLauncherPathOnAsOneArgument()
+	{
+		Environment.SetEnvironmentVariable("EVLAREL_MIRROR", "http://127.0.0.1:1");
+		string started = Path.Combine(Root, "started");
+		string launcher = WriteFile("app/Advance Launcher", $"#!/bin/sh\ntouch '{started}'\n");
+		File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+		await using var pipe = new NamedPipeServerStream("Advance Launcher Pipe", PipeDirection.In);
+
+		Assert.True(CreateHandler().RunUpdater(launcher, (int)UpdateKind.Payload));
+		await pipe.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(30));
+		Assert.Equal("CLOSE", new StreamReader(pipe).ReadLine());
+		for (int i = 0; i < 100 && !File.Exists(started); i++)
+			await Task.Delay(100);
+
+		Assert.True(File.Exists(started));
+		string log = File.ReadAllText(Path.Combine(Root, "data/EVLAREL/logs/EVLAREL.Updater.log"));
+		Assert.Contains($"[path, {launcher}],", log);
+	}
+
+	[Fact]
 	public async Task IsNeedUpdateFlagRules()
 	{
 		using var mirror = new LocalServer(BuildMirror(_serverFiles, "1.10.0", "7"));

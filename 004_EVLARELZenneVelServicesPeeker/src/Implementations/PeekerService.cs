@@ -65,12 +65,14 @@ namespace EVLAREL.ZenneVel.Services.Peeker.Implementations
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!cancellationToken.IsCancellationRequested)
             {
                 _logger.LogWarning("Ошибка получения IP от Google DNS");
-                // Any failure, including a reply with no "Answer" property, falls back to the
-                // system resolver with its own 5-second limit and takes the first address.
-                IPAddress ipAddress = (await Dns.GetHostAddressesAsync(hostname, new CancellationTokenSource(5000).Token))[0];
+                // Any failure but the caller's cancel, including a reply with no "Answer" property,
+                // falls back to the system resolver with its own 5-second limit and takes the first
+                // address.
+                using var timeoutCancellationSource = new CancellationTokenSource(5000);
+                IPAddress ipAddress = (await Dns.GetHostAddressesAsync(hostname, timeoutCancellationSource.Token))[0];
                 
                 return ipAddress.ToString();
             }

@@ -198,23 +198,22 @@ public class UpdateHandler : IUpdateHandler
     {
         // Throws ArgumentException before anything starts if the updater file is absent.
         var updaterPath = EnsureUpdaterPath();
-        var arguments =
-            $"--path \"{launcherPath}\"\r\n               --kind {updateKind}";
 
         var processStartInfo = new ProcessStartInfo
         {
             FileName = updaterPath,
-            Arguments = arguments,
+            ArgumentList = { "--path", launcherPath, "--kind", updateKind.ToString() },
             RedirectStandardOutput = false,
             RedirectStandardError = false,
             UseShellExecute = true,
             CreateNoWindow = true
         };
 
-        // Returns Process.Start's result; the Process object is not kept or disposed here.
-        return new Process
+        // Returns Process.Start's result; the Process object is released here, the updater runs on.
+        using var process = new Process
         {
             StartInfo = processStartInfo
-        }.Start();
+        };
+        return process.Start();
     }
 }

@@ -39,6 +39,7 @@ public class CheckingDriverState(IGameDriverService gameDriverService, ILogger<C
             // The linked source lets this state be cancelled with the caller's token, but Cancel
             // is empty and the driver call takes no token, so an install in progress does not
             // stop.
+            CancellationToken?.Dispose();
             CancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             try
             {

@@ -40,6 +40,7 @@ public class CheckingFilesState(
     /// <inheritdoc/>
     public async Task<StepOutcome> Execute(Action<string, double>? progress, CancellationToken cancellationToken)
     {
+        CancellationToken?.Dispose();
         CancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         StateMessage = "Проверка файлов лаунчера";

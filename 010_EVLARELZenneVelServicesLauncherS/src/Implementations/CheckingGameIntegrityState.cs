@@ -51,6 +51,7 @@ public class CheckingGameIntegrityState(
         // A fresh completion source on every run keeps WaitForCompletionAsync from returning an
         // earlier run's finished task.
         _completionSource = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        CancellationToken?.Dispose();
         CancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         try

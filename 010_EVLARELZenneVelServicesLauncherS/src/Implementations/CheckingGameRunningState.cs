@@ -48,6 +48,7 @@ public class CheckingGameRunningState(ILogger<CheckingGameRunningState> logger) 
             // A running process only counts if its main window title equals the server title
             // exactly, so a game opened for another server is not reported as running.
             var isGameRunning = processes.Any(p => p.MainWindowTitle == GTA_WINDOW_TITLE);
+            foreach (var process in processes) process.Dispose();
             if (isGameRunning)
             {
                 return Task.FromResult(StepOutcome.GameRunning);

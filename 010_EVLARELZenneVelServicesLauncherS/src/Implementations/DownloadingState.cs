@@ -311,6 +311,7 @@ public class DownloadingState : ILauncherState
         try
         {
             //запустить проверку токена
+            CancellationToken?.Dispose();
             CancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
             //получить актуальный кэш

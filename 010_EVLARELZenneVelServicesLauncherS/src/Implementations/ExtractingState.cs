@@ -42,6 +42,7 @@ public class ExtractingState : ILauncherState
         {
             // The token is linked so that both the runner's token and this state's own Cancel stop
             // the extraction.
+            CancellationToken?.Dispose();
             CancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             ApplicationPaths applicationPaths = new ApplicationPaths();
             string archivePath = applicationPaths.GetArchiveFilePath();

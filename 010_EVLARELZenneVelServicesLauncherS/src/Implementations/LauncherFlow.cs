@@ -136,6 +136,9 @@ public sealed class LauncherFlow
 
             while (true)
             {
+                // A newer run may have come in between steps, when there was no step to cancel.
+                if (generation != _generation) return;
+
                 if (!execute)
                 {
                     _logger.LogInformation("Переход к шагу {State}", current.GetType().Name);

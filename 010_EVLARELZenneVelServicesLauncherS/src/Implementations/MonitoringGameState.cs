@@ -73,6 +73,7 @@ public class MonitoringGameState : ILauncherState
 		CancellationToken cancellationToken
 	)
 	{
+		this.CancellationToken?.Dispose();
 		this.CancellationToken = CancellationTokenSource
 			.CreateLinkedTokenSource(cancellationToken);
 

@@ -19,7 +19,7 @@ public class InitializationService : IInitializationService
     /// <inheritdoc />
     public void AddInitTask(System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> taskFactory)
     {
-        _taskFactories.Add(taskFactory);
+        lock (_taskFactories) _taskFactories.Add(taskFactory);
     }
 
     /// <inheritdoc />
@@ -30,14 +30,16 @@ public class InitializationService : IInitializationService
 
         try
         {
-            if (_taskFactories.Count > 0)
+            System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>[] factories;
+            lock (_taskFactories) factories = _taskFactories.ToArray();
+            if (factories.Length > 0)
             {
                 // WhenAll enumerates the lazy Select once, so every factory is invoked once and
                 // all start before any is awaited, sharing one token.
-                await System.Threading.Tasks.Task.WhenAll(_taskFactories.Select(t => t(_cts.Token)));
-                // Reached only after every task completes, so the next wait runs just the
-                // factories added since.
-                _taskFactories.Clear();
+                await System.Threading.Tasks.Task.WhenAll(factories.Select(t => t(_cts.Token)));
+                // Reached only after every task completes; only the factories run here are removed,
+                // so the next wait runs just the factories added since, even during this wait.
+                lock (_taskFactories) _taskFactories.RemoveRange(0, factories.Length);
             }
         }
         finally

@@ -244,7 +244,7 @@ public class GameCheckerService : IGameCheckerService
 
         // The remote size lookup is bounded to 20 seconds. An unknown size counts the file as not
         // present.
-        var timeoutCancellationSource = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var timeoutCancellationSource = new CancellationTokenSource(TimeSpan.FromSeconds(20));
 
         long? fileSize = await _downloaderService.GetFileSize(fileInfo.Name, timeoutCancellationSource.Token);
 

@@ -28,12 +28,13 @@ public class GameDriverService : IGameDriverService
         {
             var path = Path.Combine(_appPaths.GetDriversFolderPath(), _drivers[0]);
             
-            // A missing installer returns at once, which also skips the Visual C++ step below.
-            if(!File.Exists(path)) return;
-            
-            await InstallDriver(path);
-            
-            Microsoft.Win32.Registry.SetValue(REGISTRY_PATH, "DirectXVersion", REQUIRED_DX_VERSION);
+            // A missing installer skips only this runtime; the Visual C++ step below still runs.
+            if (File.Exists(path))
+            {
+                await InstallDriver(path);
+                
+                Microsoft.Win32.Registry.SetValue(REGISTRY_PATH, "DirectXVersion", REQUIRED_DX_VERSION);
+            }
         }
 
         if (forced || installedVcVersion != REQUIRED_VC_VERSION)

@@ -45,8 +45,10 @@ namespace EVLAREL.ZenneVel.Services.GameDeployment.Implementations
         private void DeleteTempFiles(string outputPath)
         {
             // Leftover temp files come from an earlier run that stopped mid-copy; the existence
-            // check in ExtractFileAsync would not catch them because they carry the suffix.
+            // check in ExtractFileAsync would not catch them because they carry the suffix. A
+            // folder that does not exist yet holds none.
             Logger.LogInformation("Deleting temp files in " + outputPath);
+            if (!Directory.Exists(outputPath)) return;
             var directories = Directory.EnumerateFiles(outputPath, $"*{TEMP_EXTENSION}", SearchOption.AllDirectories);
 
             foreach (var dir in directories)
@@ -186,6 +188,9 @@ namespace EVLAREL.ZenneVel.Services.GameDeployment.Implementations
                 double percentage = (double)extractedSize / totalSize * 100;
                 progress?.Invoke(entry.FullName, percentage);
             }
+            // A cancel during the last entry's copy is caught inside, so it is checked once more
+            // before the cache records the extraction as done.
+            cancellationToken.ThrowIfCancellationRequested();
             // This count includes directory entries and any entries skipped above.
             int fileCount = archive.Entries.Count;
             await VerifyCache.UpdateAsync(cache =>

@@ -91,12 +91,12 @@ namespace EVLAREL.ZenneVel.Services.GameDeployment.Implementations
                     accessor.WriteArray(4, key, 0, key.Length);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                Logger.LogError("Непредвиденная ошибка аутентификации.");
+                Logger.LogError("Непредвиденная ошибка аутентификации. | " + ex.Message);
                 // Any failure, including a name already taken by another process, is reported as
-                // this one exception type.
-                throw new AuthenticationException("Непредвиденная ошибка аутентификации.");
+                // this one exception type, with the original one inside.
+                throw new AuthenticationException("Непредвиденная ошибка аутентификации.", ex);
             }
         }
 
@@ -209,16 +209,17 @@ namespace EVLAREL.ZenneVel.Services.GameDeployment.Implementations
                 startInfo.ArgumentList.Add(argument);
             }
 
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo = startInfo;
             process.Start();
 
             // The call waits until the core closes its output, so StartGame finishes only when the
-            // game does.
+            // game does. Both streams are read at once, so a full error pipe cannot block the core.
+            Task<string> errorRead = process.StandardError.ReadToEndAsync();
             string output = await process.StandardOutput.ReadToEndAsync();
             Logger.LogInformation($"EVLAREL CORE OUTPUT: " + output);
 
-            string error = await process.StandardError.ReadToEndAsync();
+            string error = await errorRead;
             Logger.LogError("EVLAREL CORE ERROR: " + error);
 
             await process.WaitForExitAsync();

@@ -13,7 +13,7 @@ public class RemoveCacheStep : IModificationStep
 			throw new InvalidOperationException($"Путь {cacheDirectory} выходит за пределы директории кэша.");
 		}
 		
-		Directory.Delete(cacheDirectory, recursive: true);
+		if (Directory.Exists(cacheDirectory)) Directory.Delete(cacheDirectory, recursive: true);
 		return Task.CompletedTask;
 	}
 	

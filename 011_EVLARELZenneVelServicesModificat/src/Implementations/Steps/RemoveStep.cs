@@ -28,7 +28,7 @@ internal sealed class RemoveStep : IModificationStep
 			token.ThrowIfCancellationRequested();
 		
 			var fullPath = Path.Combine(context.GamePath, file);
-			if (!fullPath.StartsWith(context.GamePath, StringComparison.OrdinalIgnoreCase))
+			if (!IsInsideDirectory(context.GamePath, fullPath))
 			{
 				context.Logger?.LogWarning("Попытка удалить файл вне папки игры: {Path}", fullPath);
 				continue;
@@ -56,6 +56,13 @@ internal sealed class RemoveStep : IModificationStep
 	public Task RollbackAsync(ModOperationContext context)
 	{
 		return Task.CompletedTask;
+	}
+	
+	private static bool IsInsideDirectory(string baseDirectory, string path)
+	{
+		var root = Path.GetFullPath(string.IsNullOrEmpty(baseDirectory) ? "." : baseDirectory);
+		if (!Path.EndsInDirectorySeparator(root)) root += Path.DirectorySeparatorChar;
+		return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
 	}
 	
 	private void CleanupEmptyDirectories(string? directory)

@@ -267,9 +267,9 @@ namespace EVLAREL.ZenneVel.Services.News.Implementations
                     return [];
                 }
 
-                // Uses local time on both sides; entries older than twelve hours count as missing,
-                // not as errors.
-                if (DateTime.Now - info.LastUpdated > CacheLifetime)
+                // The stored time comes back as UTC, so it is compared with UTC; entries older than
+                // twelve hours count as missing, not as errors.
+                if (DateTime.UtcNow - info.LastUpdated > CacheLifetime)
                 {
                     return [];
                 }
