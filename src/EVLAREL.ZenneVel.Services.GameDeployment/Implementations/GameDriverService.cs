@@ -20,9 +20,9 @@ public class GameDriverService : IGameDriverService
     /// </summary>
     public async Task CheckAndInstallDriversAsync(bool forced = false)
     {
-        var installedVcVersion = Microsoft.Win32.Registry.GetValue(REGISTRY_PATH, "VcRedistHybridVersion", null) as string;
+        var installedVcVersion = Registry.GetValue(REGISTRY_PATH, "VcRedistHybridVersion", null) as string;
         
-        var directXVersion = Microsoft.Win32.Registry.GetValue(REGISTRY_PATH, "DirectXVersion", null) as string;
+        var directXVersion = Registry.GetValue(REGISTRY_PATH, "DirectXVersion", null) as string;
 
         if (forced || directXVersion != REQUIRED_DX_VERSION)
         {
@@ -33,7 +33,7 @@ public class GameDriverService : IGameDriverService
             {
                 await InstallDriver(path);
                 
-                Microsoft.Win32.Registry.SetValue(REGISTRY_PATH, "DirectXVersion", REQUIRED_DX_VERSION);
+                Registry.SetValue(REGISTRY_PATH, "DirectXVersion", REQUIRED_DX_VERSION);
             }
         }
 
@@ -45,7 +45,7 @@ public class GameDriverService : IGameDriverService
             
             await InstallDriver(path);
             
-            Microsoft.Win32.Registry.SetValue(REGISTRY_PATH, "VcRedistHybridVersion", REQUIRED_VC_VERSION);
+            Registry.SetValue(REGISTRY_PATH, "VcRedistHybridVersion", REQUIRED_VC_VERSION);
         }
 
     }

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,31 +11,31 @@ namespace EVLAREL.ZenneVel.Services.Initializer.Implementations;
 /// </summary>
 public class InitializationService : IInitializationService
 {
-    private readonly System.Collections.Generic.List<System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>> _taskFactories = new();
-    private readonly System.Threading.CancellationTokenSource _cts = new();
-    private readonly System.Threading.SemaphoreSlim _lock = new(1, 1);
+    private readonly List<Func<CancellationToken, Task>> _taskFactories = new();
+    private readonly CancellationTokenSource _cts = new();
+    private readonly SemaphoreSlim _lock = new(1, 1);
 
     /// <inheritdoc />
-    public void AddInitTask(System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> taskFactory)
+    public void AddInitTask(Func<CancellationToken, Task> taskFactory)
     {
         lock (_taskFactories) _taskFactories.Add(taskFactory);
     }
 
     /// <inheritdoc />
-    public async System.Threading.Tasks.Task WaitForInitializationAsync()
+    public async Task WaitForInitializationAsync()
     {
         // Serializes waits so two concurrent callers never start the same factories twice.
         await _lock.WaitAsync();
 
         try
         {
-            System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task>[] factories;
+            Func<CancellationToken, Task>[] factories;
             lock (_taskFactories) factories = _taskFactories.ToArray();
             if (factories.Length > 0)
             {
                 // WhenAll enumerates the lazy Select once, so every factory is invoked once and
                 // all start before any is awaited, sharing one token.
-                await System.Threading.Tasks.Task.WhenAll(factories.Select(t => t(_cts.Token)));
+                await Task.WhenAll(factories.Select(t => t(_cts.Token)));
                 // Reached only after every task completes; only the factories run here are removed,
                 // so the next wait runs just the factories added since, even during this wait.
                 lock (_taskFactories) _taskFactories.RemoveRange(0, factories.Length);

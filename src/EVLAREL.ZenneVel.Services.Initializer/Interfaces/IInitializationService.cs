@@ -7,7 +7,7 @@ namespace EVLAREL.ZenneVel.Services.Initializer.Interfaces;
 /// Provides a lightweight lifecycle hook for initialization tasks.
 /// Tasks execute concurrently and can be awaited or cancelled via this service.
 /// </summary>
-public interface IInitializationService : System.IDisposable
+public interface IInitializationService : IDisposable
 {
     /// <summary>
     /// Registers an initialization task for concurrent execution.
@@ -15,7 +15,7 @@ public interface IInitializationService : System.IDisposable
     /// when <see cref="CancelPendingTasks"/> is called.
     /// </summary>
     /// <param name="taskFactory">Factory that creates the task given a <see cref="CancellationToken"/>.</param>
-    void AddInitTask(System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> taskFactory);
+    void AddInitTask(Func<CancellationToken, Task> taskFactory);
 
     /// <summary>
     /// Waits until all registered initialization tasks complete.
