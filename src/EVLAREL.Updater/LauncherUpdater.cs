@@ -37,18 +37,18 @@ namespace EVLAREL.Updater
         {
             _logger.LogInformation("Launcher update started");
 
-            Dictionary<string, string> dictionary = ParseArguments(args);
-            _logger.LogInformation("Args exist? : " + string.Join(",", dictionary));
+            Dictionary<string, string> arguments = ParseArguments(args);
+            _logger.LogInformation("Args exist? : " + string.Join(",", arguments));
 
             UpdateKind updateKind = UpdateKind.None;
 
-            var launcherPath = dictionary.TryGetValue("path", out var launcherPathValue)
+            var launcherPath = arguments.TryGetValue("path", out var launcherPathValue)
                 ? launcherPathValue.Trim()
                 : string.Empty;
 
             var currentLauncherName = Path.GetFileName(launcherPath);
 
-            if (!dictionary.TryGetValue("kind", out var updateKindValue) ||
+            if (!arguments.TryGetValue("kind", out var updateKindValue) ||
                 !Enum.TryParse(updateKindValue, true, out updateKind))
             {
                 throw new ArgumentException("Не удалось расшифровать UpdateKind");

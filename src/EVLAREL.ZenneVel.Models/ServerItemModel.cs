@@ -17,13 +17,10 @@ public partial class ServerItemModel : ObservableObject
     [ObservableProperty]
     private bool _isAvailable = true;
 
-    /// <summary>
-    /// The online argument is the player count, not the label.
-    /// </summary>
-    public ServerItemModel(string name, int online, Color color, string ip, int port, string? savedPassword = null)
+    public ServerItemModel(string name, int playersCount, Color color, string ip, int port, string? savedPassword = null)
     {
         Name = name;
-        PlayersCount = online;
+        PlayersCount = playersCount;
         Color = new SolidColorBrush(color);
 
         // Alphas 153, 51 and 0 fade the colour from 60% to 20% to clear, with the middle stop at

@@ -230,7 +230,7 @@ public class GameCheckerService : IGameCheckerService
     /// Returns null when the local file exists and its size equals the downloader's reported size.
     /// Otherwise it returns an entry carrying the full path given.
     /// </summary>
-    private async Task<VerifyFile?> IsFileExist(string filePath, ManifestFileType type)
+    private async Task<VerifyFile?> GetMissingFile(string filePath, ManifestFileType type)
     {
         FileInfo fileInfo = new(filePath);
         VerifyFile file = new VerifyFile
@@ -426,7 +426,7 @@ public class GameCheckerService : IGameCheckerService
         if (await IsGameExist())
             return verifyFiles;
     
-        var archiveFile = await IsFileExist(_applicationPaths.GetArchiveFilePath(), ManifestFileType.Launcher);
+        var archiveFile = await GetMissingFile(_applicationPaths.GetArchiveFilePath(), ManifestFileType.Launcher);
         if (archiveFile != null)
         {
             // Only the file name is kept, matching how the manifest name is reported above.

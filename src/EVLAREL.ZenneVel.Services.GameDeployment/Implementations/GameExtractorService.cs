@@ -49,17 +49,17 @@ namespace EVLAREL.ZenneVel.Services.GameDeployment.Implementations
             // folder that does not exist yet holds none.
             Logger.LogInformation("Deleting temp files in " + outputPath);
             if (!Directory.Exists(outputPath)) return;
-            var directories = Directory.EnumerateFiles(outputPath, $"*{TEMP_EXTENSION}", SearchOption.AllDirectories);
+            var tempFiles = Directory.EnumerateFiles(outputPath, $"*{TEMP_EXTENSION}", SearchOption.AllDirectories);
 
-            foreach (var dir in directories)
+            foreach (var tempFile in tempFiles)
             {
                 try
                 {
-                    File.Delete(dir);
+                    File.Delete(tempFile);
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogError("Error deleting temporary file: " + dir + " | " + ex.Message);
+                    Logger.LogError("Error deleting temporary file: " + tempFile + " | " + ex.Message);
                 }
             }
         }

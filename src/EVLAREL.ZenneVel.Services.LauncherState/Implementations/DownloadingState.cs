@@ -127,7 +127,7 @@ public class DownloadingState : ILauncherState
     /// <returns> Подготовленный список файлов, приведенных к <see cref="DownloadData"/>.</returns>
     private List<DownloadData> PrepareFilesToDownload(List<VerifyFile> files)
     {
-        ApplicationPaths application = new ApplicationPaths();
+        ApplicationPaths applicationPaths = new ApplicationPaths();
         List<DownloadData> data = [];
 
         try
@@ -140,9 +140,9 @@ public class DownloadingState : ILauncherState
                 string local = (ManifestFileType)file.FileType switch
                 {
                     ManifestFileType.Game => _userSettingsService.UserSettings.GamePath,
-                    ManifestFileType.Driver => application.GetDriversFolderPath(),
-                    ManifestFileType.Plugin => application.GetPluginsFolderPath(),
-                    _ => application.GetBinFolderPath()
+                    ManifestFileType.Driver => applicationPaths.GetDriversFolderPath(),
+                    ManifestFileType.Plugin => applicationPaths.GetPluginsFolderPath(),
+                    _ => applicationPaths.GetBinFolderPath()
                 };
 
                 string root = (ManifestFileType)file.FileType switch

@@ -58,7 +58,7 @@ public sealed class InstalledModsStore : IInstalledModsStore
 	public Task RemoveAsync(string modId, CancellationToken token)
 		=> UpdateAsync(entries => entries.RemoveAll(e => e.Manifest.Id == modId), token);
 	
-	public Task SetModeState(string modId, bool state)
+	public Task SetModState(string modId, bool state)
 		=> UpdateAsync(entries =>
 		{
 			foreach (var entry in entries.Where(e => e.Manifest.Id == modId))

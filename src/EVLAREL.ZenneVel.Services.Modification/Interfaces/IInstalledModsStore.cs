@@ -12,5 +12,5 @@ public interface IInstalledModsStore
 	
 	Task RemoveAsync(string modId, CancellationToken token);
 	
-	Task SetModeState(string modId, bool state);
+	Task SetModState(string modId, bool state);
 }

@@ -196,9 +196,9 @@ namespace EVLAREL.ZenneVel.Services.News.Implementations
             if (newsItems.Count == 0)
                 return;
 
-            ApplicationPaths applicationsPaths = new();
+            ApplicationPaths applicationPaths = new();
 
-            string cacheDataFolder = applicationsPaths.GetCacheFolderPath();
+            string cacheDataFolder = applicationPaths.GetCacheFolderPath();
             string cacheNewsFolder = Path.Combine(cacheDataFolder, "news");
 
             if (!Directory.Exists(cacheNewsFolder))
@@ -230,8 +230,8 @@ namespace EVLAREL.ZenneVel.Services.News.Implementations
         {
             try
             {
-                ApplicationPaths applicationsPaths = new();
-                string cacheDataFolder = applicationsPaths.GetCacheFolderPath();
+                ApplicationPaths applicationPaths = new();
+                string cacheDataFolder = applicationPaths.GetCacheFolderPath();
                 string cacheNewsFolder = Path.Combine(cacheDataFolder, "news");
 
                 if (!Directory.Exists(cacheNewsFolder))
