@@ -34,8 +34,7 @@ public sealed class UpdateInfo
         // here.
         return Messages?
             .FirstOrDefault(m => m.TargetVersion == version)?
-            .Text
-            ?? null;
+            .Text;
     }
 }
 /// <summary>

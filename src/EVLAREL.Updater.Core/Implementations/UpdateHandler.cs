@@ -1,6 +1,7 @@
 using EVLAREL.ZenneVel.Common;
 using EVLAREL.ZenneVel.Services.Manifest.Interfaces;
 using EVLAREL.ZenneVel.Services.Manifest.Models;
+using EVLAREL.ZenneVel.Services.Manifest.Types;
 using EVLAREL.ZenneVel.Services.VerifyCache.Data;
 using EVLAREL.ZenneVel.Services.VerifyCache.Interfaces;
 using EVLAREL.Updater.Core.Data;
@@ -127,7 +128,7 @@ public class UpdateHandler : IUpdateHandler
         var toUpdateFiles = ConvertToVerifyFileList(toUpdate);
         // The manifest file itself is always queued for re-check, even when the difference lists
         // are empty.
-        toUpdateFiles.Add(new VerifyFile { FileType = 1, Path = "evlarel_manifest.json" });
+        toUpdateFiles.Add(new VerifyFile { FileType = (int)ManifestFileType.Launcher, Path = "evlarel_manifest.json" });
         var toDeleteFiles = ConvertToVerifyFileList(toDelete);
 
         await _verifyCacheService.UpdateAsync(cache =>

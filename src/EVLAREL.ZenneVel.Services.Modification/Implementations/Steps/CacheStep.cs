@@ -42,7 +42,7 @@ internal sealed class CacheStep : IModificationStep
 			}
 			
 			await File.WriteAllBytesAsync(previewPath, context.Modification.ImageBytes, token);
-			cache.ImagePath = cache.ImagePath = Path.GetRelativePath(context.CachePath, previewPath);
+			cache.ImagePath = Path.GetRelativePath(context.CachePath, previewPath);
 		}
 		
 		await _store.AddOrUpdateAsync(cache, token);
