@@ -82,7 +82,7 @@ namespace EVLAREL.ZenneVel.Common.Helpers
                     // Any path already containing "Advance Games" is kept as is, e.g. "D:\Advance
                     // Games\Sub"; otherwise the subfolder is appended, e.g. "D:\Games" becomes
                     // "D:\Games\Advance Games".
-                    selectedFolderPath = selectedFolder.Path.LocalPath.Contains("Advance Games") == true ? selectedFolder.Path.LocalPath : Path.Combine(selectedFolder.Path.LocalPath, "Advance Games");
+                    selectedFolderPath = selectedFolder.Path.LocalPath.Contains("Advance Games") ? selectedFolder.Path.LocalPath : Path.Combine(selectedFolder.Path.LocalPath, "Advance Games");
                     if (!Directory.Exists(selectedFolderPath))
                     {
                         Directory.CreateDirectory(selectedFolderPath);

@@ -217,7 +217,7 @@ namespace EVLAREL.ZenneVel.Services.GameDeployment.Implementations
             // game does. Both streams are read at once, so a full error pipe cannot block the core.
             Task<string> errorRead = process.StandardError.ReadToEndAsync();
             string output = await process.StandardOutput.ReadToEndAsync();
-            Logger.LogInformation($"EVLAREL CORE OUTPUT: " + output);
+            Logger.LogInformation("EVLAREL CORE OUTPUT: " + output);
 
             string error = await errorRead;
             Logger.LogError("EVLAREL CORE ERROR: " + error);
