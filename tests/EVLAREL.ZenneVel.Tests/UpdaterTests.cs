@@ -4,6 +4,7 @@ using EVLAREL.Updater.Core.Implementations;
 using EVLAREL.Updater.Core.Types;
 using EVLAREL.ZenneVel.Common;
 using EVLAREL.ZenneVel.Services.Manifest.Implementations;
+using EVLAREL.ZenneVel.Services.VerifyCache.Data;
 using EVLAREL.ZenneVel.Services.VerifyCache.Implementations;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -96,7 +97,13 @@ public class UpdaterTests : TestEnvironment
 
 		// no verify cache yet: only the launcher version can raise a flag
 		Assert.Equal(("1.10.0", UpdateKind.Launcher), await handler.IsNeedUpdate("1.9.5"));
-		await new VerifyCacheService(Log<VerifyCacheService>()).UpdateAsync(c => c.PayloadVersion = "6");
+		// the first start queued the missing files (no payload version) and no client manifest is there yet:
+		// the updater has nothing to compare with, so no payload update
+		var verifyCache = new VerifyCacheService(Log<VerifyCacheService>());
+		await verifyCache.EnqueueFilesAsync([new VerifyFile { Path = "gta_sa.exe", FileType = 0 }]);
+		Assert.Equal(UpdateKind.None, (await handler.IsNeedUpdate("1.10.0")).updateKind);
+		File.WriteAllText(new ApplicationPaths().GetManifestFilePath(), """{"LauncherVersion":"1.0.0","PayloadVersion":"6","PayloadFiles":[]}""");
+		await verifyCache.UpdateAsync(c => c.PayloadVersion = "6");
 		Assert.Equal(UpdateKind.Launcher | UpdateKind.Payload, (await handler.IsNeedUpdate("1.9.5")).updateKind);
 		Assert.Equal(UpdateKind.Payload, (await handler.IsNeedUpdate("1.10.0")).updateKind);
 		Assert.Equal(UpdateKind.None, (await handler.IsNeedUpdate("not a version")).updateKind);

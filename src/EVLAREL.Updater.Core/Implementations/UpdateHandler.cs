@@ -82,9 +82,11 @@ public class UpdateHandler : IUpdateHandler
         }
 
         var cache = await _verifyCacheService.GetAsync();
-        // With no cache yet, a payload update is never reported; only the launcher version can
-        // raise a flag then.
-        if (cache != null && serverManifest.PayloadVersion != cache.PayloadVersion)
+        // With no cache yet, or no client manifest for the updater to compare with the server's
+        // (the game not downloaded yet), a payload update is never reported; only the launcher
+        // version can raise a flag then.
+        if (cache != null && serverManifest.PayloadVersion != cache.PayloadVersion
+            && await _manifestService.GetClientManifestAsync(cancellationToken) != null)
         {
             updateKind |= UpdateKind.Payload;
             _logger.LogInformation("Доступна новая игры: {ServerVersion}. Текущая версия: {ClientVersion}", serverManifest.PayloadVersion, cache.PayloadVersion);
